@@ -749,8 +749,8 @@ public static class PlayerInstall
                     if (!TrustedUrl(res.RequestMessage?.RequestUri?.ToString() ?? candidate))
                         throw new InvalidOperationException("A download was redirected off thunderstore.io and was refused.");
                     res.EnsureSuccessStatusCode();
-                    await using (var src = await res.Content.ReadAsStreamAsync(ct))
-                    await using (var dst = File.Create(tmp))
+                    using (var src = await res.Content.ReadAsStreamAsync(ct))
+                    using (var dst = File.Create(tmp))
                     {
                         var buf = new byte[81920];
                         long total = 0;
