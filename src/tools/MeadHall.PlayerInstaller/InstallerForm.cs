@@ -401,6 +401,7 @@ public sealed class InstallerForm : Form
             if (dl > 0)
                 ((IProgress<string>)progress).Report($"Updating mods: {check.Install.Count + check.Remove.Count} change{(check.Install.Count + check.Remove.Count == 1 ? "" : "s")}, {PlayerInstall.Size(dl)} to download…");
             var sync = await PlayerInstall.SyncAsync(_http, _valheimDir, plan, target, progress, _cts.Token);
+            await Task.Yield(); // the sync's last progress reports are queued; let them land before the result
 
             try { PlayerInstall.AppendHistory(PlayerSystem.HistoryFile, plan.ServerName, sync.Changes, DateTimeOffset.Now); }
             catch { }
