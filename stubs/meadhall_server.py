@@ -26,8 +26,9 @@ def openssl(*args, cwd):
 
 
 def make_keys(work, hosts, ca_out):
-    """A CA, a server certificate for the hosts signed by it, and a release-signing key."""
-    openssl("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "30", "-subj", "/CN=Mead Hall stand-in CA",
+    """A CA (named anew each start, so a trust store keeps each one), a certificate for the hosts
+    signed by it, and a release-signing key."""
+    openssl("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "30", "-subj", "/CN=Mead Hall stand-in CA " + os.urandom(4).hex(),
             "-keyout", "ca.key", "-out", "ca.pem", cwd=work)
     openssl("req", "-newkey", "rsa:2048", "-nodes", "-subj", "/CN=" + hosts[0], "-keyout", "server.key", "-out", "server.csr", cwd=work)
     with open(os.path.join(work, "san.ext"), "w") as f:
