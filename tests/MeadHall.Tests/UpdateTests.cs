@@ -7,8 +7,6 @@ namespace MeadHall.Tests;
 
 public class UpdateTests
 {
-    static string Temp() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "meadhall-tests", Guid.NewGuid().ToString("N"))).FullName;
-
     static string Run(string file, string args, string? dir = null)
     {
         var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir ?? "" })!;
@@ -17,17 +15,10 @@ public class UpdateTests
         return output;
     }
 
-    /// <summary>Serves fixed bytes for every request.</summary>
-    sealed class Bytes(byte[] body) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(body), RequestMessage = request });
-    }
-
     [Fact]
     public void Restart_passes_the_same_arguments_and_the_version_that_SplitArgs_takes_back_out()
     {
-        var dir = Temp();
+        var dir = Fake.Temp();
         var script = Path.Combine(dir, "record");
         File.WriteAllText(script, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$(dirname \"$0\")/args\"\n");
         Run("chmod", "+x " + script);
@@ -46,7 +37,7 @@ public class UpdateTests
     [Fact]
     public async Task DownloadAsync_keeps_a_correctly_signed_exe_and_refuses_a_tampered_one()
     {
-        var dir = Temp();
+        var dir = Fake.Temp();
         var exe = Path.Combine(dir, "new.exe");
         File.WriteAllText(exe, "the new Mead Hall");
         Run("openssl", "genrsa -out key.pem 2048", dir);
@@ -56,13 +47,13 @@ public class UpdateTests
         var release = new PlayerUpdate.Release("9.9.9", "https://pelnoria.example/meadhall.exe",
                                                Convert.ToBase64String(File.ReadAllBytes(Path.Combine(dir, "sig"))));
 
-        using (var http = new HttpClient(new Bytes(File.ReadAllBytes(exe))))
+        using (var http = Fake.Serving(_ => File.ReadAllBytes(exe)))
         {
             var (staged, reason) = await PlayerUpdate.DownloadAsync(http, release, pem, CancellationToken.None);
             Assert.Equal("", reason);
             Assert.Equal("the new Mead Hall", File.ReadAllText(staged!));
         }
-        using (var http = new HttpClient(new Bytes(System.Text.Encoding.UTF8.GetBytes("the new Mead Hall, tampered"))))
+        using (var http = Fake.Serving(_ => System.Text.Encoding.UTF8.GetBytes("the new Mead Hall, tampered")))
         {
             var (staged, reason) = await PlayerUpdate.DownloadAsync(http, release, pem, CancellationToken.None);
             Assert.Null(staged);
@@ -74,7 +65,7 @@ public class UpdateTests
     [Fact]
     public void Install_replaces_the_installed_exe_and_restores_it_when_the_copy_fails()
     {
-        var dir = Temp();
+        var dir = Fake.Temp();
         var installed = Path.Combine(dir, "MeadHall.exe");
         var fresh = Path.Combine(dir, "staged.exe");
         File.WriteAllText(installed, "old");
@@ -99,7 +90,7 @@ public class UpdateTests
     public void Apply_update_run_from_a_staged_copy_replaces_the_installed_copy()
     {
         var built = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MeadHall.exe");
-        var staged = Path.Combine(Temp(), "MeadHall.exe");
+        var staged = Path.Combine(Fake.Temp(), "MeadHall.exe");
         File.Copy(built, staged);
         Directory.CreateDirectory(PlayerSystem.InstallDir);
         File.WriteAllText(PlayerSystem.InstalledExe, "an older Mead Hall");
