@@ -51,6 +51,7 @@ def package_zip(folder):
 
 
 class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"   # keeps a tunnel open for the client's next request
     data = work = ""
     tls = None
 
