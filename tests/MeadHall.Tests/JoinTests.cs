@@ -10,8 +10,7 @@ public class JoinTests(StandIn standIn) : IClassFixture<StandIn>
     static JoinTests()
     {
         // Steam's stand-in for this HOME: the Valheim folder and the registry values.
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("sh",
-            "\"" + Path.Combine(StandIn.Repo, "stubs", "steam", "setup.sh") + "\"") { UseShellExecute = false, RedirectStandardOutput = true })!.WaitForExit();
+        Fake.Run("sh", "\"" + Path.Combine(StandIn.Repo, "stubs", "steam", "setup.sh") + "\"");
     }
 
     static HttpClient Http() => new(new HttpClientHandler { AllowAutoRedirect = true, MaxAutomaticRedirections = 5 });
@@ -117,8 +116,7 @@ public class JoinTests(StandIn standIn) : IClassFixture<StandIn>
         File.Delete(log);
 
         Assert.True(PlayerSystem.LaunchModded(plan, root));
-        for (var i = 0; i < 50 && !File.Exists(log); i++) Thread.Sleep(100);
-        Thread.Sleep(200);
+        Fake.WaitFor(log);
 
         var preloader = Path.Combine(root, "BepInEx", "core", "BepInEx.Preloader.dll");
         Assert.Equal(new[] { "-applaunch", "892970", "--doorstop-enabled", "true", "--doorstop-target-assembly", preloader,

@@ -23,7 +23,7 @@ public sealed class StandIn : IDisposable
             $"\"{Path.Combine(Repo, "stubs", "meadhall_server.py")}\" \"{Data}\" --port 0 --ca \"{ca}\"")
             { UseShellExecute = false, RedirectStandardOutput = true })!;
         var port = System.Text.RegularExpressions.Regex.Match(_server.StandardOutput.ReadLine() ?? "", @":(\d+),").Groups[1].Value;
-        Process.Start(new ProcessStartInfo("cert-sync", $"--quiet --user \"{ca}\"") { UseShellExecute = false })!.WaitForExit();
+        Fake.Run("cert-sync", $"--quiet --user \"{ca}\"");
         Environment.SetEnvironmentVariable("https_proxy", "http://127.0.0.1:" + port);
     }
 

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using MeadHall.PlayerInstaller;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -7,26 +6,17 @@ namespace MeadHall.Tests;
 
 public class UpdateTests
 {
-    static string Run(string file, string args, string? dir = null)
-    {
-        var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir ?? "" })!;
-        var output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return output;
-    }
-
     [Fact]
     public void Restart_passes_the_same_arguments_and_the_version_that_SplitArgs_takes_back_out()
     {
         var dir = Fake.Temp();
         var script = Path.Combine(dir, "record");
         File.WriteAllText(script, "#!/bin/sh\nprintf '%s\\n' \"$@\" > \"$(dirname \"$0\")/args\"\n");
-        Run("chmod", "+x " + script);
+        Fake.Run("chmod", "+x " + script);
 
         PlayerUpdate.Restart(script, new[] { "meadhall://play/abcdefghijkl?host=my.example", "two words" }, "1.2.3");
         var recorded = Path.Combine(dir, "args");
-        for (var i = 0; i < 50 && !File.Exists(recorded); i++) Thread.Sleep(100);
-        Thread.Sleep(100);
+        Fake.WaitFor(recorded);
 
         var (args, updatedTo) = PlayerUpdate.SplitArgs(File.ReadAllLines(recorded));
         Assert.Equal(new[] { "meadhall://play/abcdefghijkl?host=my.example", "two words" }, args);
@@ -40,9 +30,9 @@ public class UpdateTests
         var dir = Fake.Temp();
         var exe = Path.Combine(dir, "new.exe");
         File.WriteAllText(exe, "the new Mead Hall");
-        Run("openssl", "genrsa -out key.pem 2048", dir);
-        Run("openssl", "rsa -in key.pem -pubout -out pub.pem", dir);
-        Run("openssl", "dgst -sha256 -sign key.pem -out sig new.exe", dir);
+        Fake.Run("openssl", "genrsa -out key.pem 2048", dir);
+        Fake.Run("openssl", "rsa -in key.pem -pubout -out pub.pem", dir);
+        Fake.Run("openssl", "dgst -sha256 -sign key.pem -out sig new.exe", dir);
         var pem = File.ReadAllText(Path.Combine(dir, "pub.pem"));
         var release = new PlayerUpdate.Release("9.9.9", "https://pelnoria.example/meadhall.exe",
                                                Convert.ToBase64String(File.ReadAllBytes(Path.Combine(dir, "sig"))));
@@ -95,7 +85,7 @@ public class UpdateTests
         Directory.CreateDirectory(PlayerSystem.InstallDir);
         File.WriteAllText(PlayerSystem.InstalledExe, "an older Mead Hall");
 
-        Run("mono", "\"" + staged + "\" --apply-update");
+        Fake.Run("mono", "\"" + staged + "\" --apply-update");
 
         Assert.Equal(File.ReadAllBytes(built), File.ReadAllBytes(PlayerSystem.InstalledExe));
     }
