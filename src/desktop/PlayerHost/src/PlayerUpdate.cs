@@ -13,6 +13,7 @@ namespace MeadHall.PlayerInstaller;
 static class PlayerUpdate
 {
     const string UpdatedToArg = "--updated-to";
+    const string BadSignature = "the download's signature is not valid";
 
     /// <summary>A player app the server offers.</summary>
     public sealed record Release(string Version, string Url, string Signature);
@@ -83,12 +84,12 @@ static class PlayerUpdate
             if (rsa.VerifyData(File.ReadAllBytes(staged), Convert.FromBase64String(release.Signature),
                                HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
                 return (staged, "");
-            reason = "the download's signature is not valid";
+            reason = BadSignature;
         }
         catch (HttpRequestException ex) { reason = "couldn't download it: " + ex.Message; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { reason = "couldn't save it: " + ex.Message; }
         catch (Exception ex) when (ex is FormatException or CryptographicException or AsnContentException)
-        { reason = "the download's signature is not valid"; }
+        { reason = BadSignature; }
         try { File.Delete(staged); } catch { }
         return (null, reason);
     }
