@@ -346,11 +346,13 @@ public static class PlayerInstall
     /// Writes the server's settings into the profile's own configs, keeping
     /// comments, order and untouched lines. Entries marked personal or secret
     /// in the current file belong to the player and are left alone.
-    /// Returns the file names changed.
+    /// Returns the file names changed; when a file can't be written, the rest
+    /// are still tried and then that error is thrown.
     /// </summary>
     public static List<string> ApplyConfigs(string root, IReadOnlyList<ConfigSync>? configs)
     {
         var changed = new List<string>();
+        Exception? failed = null;
         if (configs is null || configs.Count == 0) return changed;
         var dir = Path.Combine(root, "BepInEx", "config");
         Directory.CreateDirectory(dir);
@@ -374,9 +376,9 @@ public static class PlayerInstall
                 File.WriteAllText(path, next, new System.Text.UTF8Encoding(false));
                 changed.Add(fc.File);
             }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { failed = ex; }
         }
+        if (failed is not null) throw failed;   // the others were still written; the caller warns
         return changed;
     }
 
@@ -570,6 +572,7 @@ public static class PlayerInstall
         if (moved is not null)
             sync.Changes.Insert(0, "Moved your Mead Hall mods out of the Valheim folder: Steam's Play button now starts plain Valheim");
 
+        var notRemoved = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var name in sync.Remove)
         {
             if (!IsFolderName(name)) continue;
@@ -581,7 +584,13 @@ public static class PlayerInstall
                 {
                     if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 }
-                catch { }
+                catch
+                {
+                    // Still on disk: the manifest keeps it, so the next sync removes it.
+                    if (notRemoved.Add(name))
+                        sync.Changes[sync.Changes.IndexOf($"Removed {Pretty(name)} (the server no longer uses it)")] =
+                            $"Couldn't remove {Pretty(name)} (in use or read-only) — close Valheim and run this again";
+                }
             }
         }
 
@@ -599,9 +608,11 @@ public static class PlayerInstall
             progress.Report($"Installing mod {i} of {sync.Install.Count}: {Pretty(mod.FullName)} {mod.Version}…");
             if (!IsFolderName(mod.FullName)) continue;
             var dir = Path.Combine(bepinex, "plugins", mod.FullName);
+            var patchers = Path.Combine(bepinex, "patchers", mod.FullName);
             try
             {
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
+                if (Directory.Exists(patchers)) Directory.Delete(patchers, true);
             }
             catch { }
             await DownloadAndExtractAsync(http, mod.Url, root, p => MapModEntry(p, mod.FullName), ct);
@@ -661,7 +672,7 @@ public static class PlayerInstall
         var manifest = new PlayerManifest
         {
             BepInExVersion = plan.BepInExVersion,
-            Mods = plan.Mods.ToList(),
+            Mods = plan.Mods.Concat(before?.Mods.Where(m => notRemoved.Contains(m.FullName)) ?? Enumerable.Empty<Mod>()).ToList(),
             ServerName = plan.ServerName,
             Token = target.Token,
             BaseUrl = target.BaseUrl,

@@ -80,6 +80,27 @@ public class JoinTests(StandIn standIn) : IClassFixture<StandIn>
     }
 
     [Fact]
+    public async Task A_dropped_mod_that_cant_be_deleted_stays_in_the_manifest_until_a_later_sync_removes_it()
+    {
+        var token = standIn.Plan(null, "Odin-BetterStacks@1.0.0", "Huginn-RavenMap@2.1.0");
+        var (_, _, root) = await Join(token);
+        var raven = Path.Combine(root, "BepInEx", "plugins", "Huginn-RavenMap");
+        standIn.Plan(token, "Odin-BetterStacks@1.0.0");
+        Fake.Run("chattr", $"+i \"{raven}\"");   // read-only, even to root
+        try
+        {
+            var (_, locked, _) = await Join(token);
+            Assert.Equal(new[] { "Couldn't remove RavenMap (in use or read-only) — close Valheim and run this again" }, locked.Changes);
+            Assert.Contains("Huginn-RavenMap", PlayerInstall.ReadManifest(root)!.Mods.Select(m => m.FullName));
+        }
+        finally { Fake.Run("chattr", $"-i \"{raven}\""); }
+
+        var (_, sync, _) = await Join(token);
+        Assert.Equal(new[] { "Removed RavenMap (the server no longer uses it)" }, sync.Changes);
+        Assert.False(Directory.Exists(raven));
+    }
+
+    [Fact]
     public async Task The_quiet_check_reports_the_changes_before_a_sync_and_nothing_after()
     {
         var target = PlayerInstall.ParseInvite(standIn.Plan());
