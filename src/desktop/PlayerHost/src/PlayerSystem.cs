@@ -49,8 +49,8 @@ static class PlayerSystem
             if (needCopy)
             {
                 var was = PlayerWatch.StopRunning();
-                File.Copy(current, InstalledExe, overwrite: true);
-                if (was && PlayerWatch.Enabled) PlayerWatch.StartFrom(InstalledExe);
+                try { File.Copy(current, InstalledExe, overwrite: true); }
+                finally { if (was && PlayerWatch.Enabled) PlayerWatch.StartFrom(InstalledExe); }
             }
             return InstalledExe;
         }

@@ -40,7 +40,9 @@ static class PlayerUpdate
     /// <summary>Starts the updated exe with the same arguments, marked as just updated.</summary>
     public static void Restart(string exe, string[] args, string version)
     {
-        var line = string.Join(" ", args.Concat(new[] { UpdatedToArg, version }).Select(a => "\"" + a.Replace("\"", "") + "\""));
+        // A trailing backslash is doubled, so it can't escape the closing quote.
+        var line = string.Join(" ", args.Concat(new[] { UpdatedToArg, version }).Select(a =>
+            "\"" + System.Text.RegularExpressions.Regex.Replace(a.Replace("\"", ""), @"\\+$", "$0$0") + "\""));
         Process.Start(new ProcessStartInfo(exe, line) { UseShellExecute = false });
     }
 
@@ -113,9 +115,10 @@ static class PlayerUpdate
     public static bool Install(string newExe, string installedExe, Func<bool> stopRunning, Action<string> started)
     {
         var old = installedExe + ".old";
+        var was = false;
         try
         {
-            stopRunning();
+            was = stopRunning();
             Directory.CreateDirectory(Path.GetDirectoryName(installedExe)!);
             if (File.Exists(old)) File.Delete(old);
             if (File.Exists(installedExe)) File.Move(installedExe, old);
@@ -124,6 +127,7 @@ static class PlayerUpdate
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             try { if (File.Exists(old)) File.Move(old, installedExe, overwrite: true); } catch { }
+            if (was) started(installedExe);   // the watcher that was stopped runs again
             return false;
         }
         started(installedExe);

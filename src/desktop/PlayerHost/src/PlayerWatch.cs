@@ -160,7 +160,9 @@ internal sealed class PlayerWatch : ApplicationContext
         var s = PlayerInstall.LoadWatch(SettingsFile);
         if (!s.Watch) { Quit(); return; }
         // Don't check while the game is running unless the player asked for it.
-        if (Process.GetProcessesByName("valheim").Length > 0 && !manual) return;
+        var running = Process.GetProcessesByName("valheim");
+        foreach (var p in running) p.Dispose();
+        if (running.Length > 0 && !manual) return;
 
         if (!PlayerInstall.IsValheimFolder(s.ValheimDir))
         {
