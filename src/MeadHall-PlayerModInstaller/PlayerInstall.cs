@@ -470,9 +470,12 @@ public static class PlayerInstall
             lines.Add(had.TryGetValue(m.FullName, out var old) ? $"Updated {Pretty(m.FullName)} {old} → {m.Version}"
                                                                : $"Added {Pretty(m.FullName)} {m.Version}");
         foreach (var n in sync.Remove.OrderBy(Pretty, StringComparer.OrdinalIgnoreCase))
-            lines.Add($"Removed {Pretty(n)} (the server no longer uses it)");
+            lines.Add(RemovedLine(n));
         return lines;
     }
+
+    /// <summary>Describe's line for a mod the server dropped.</summary>
+    static string RemovedLine(string fullName) => $"Removed {Pretty(fullName)} (the server no longer uses it)";
 
     public static string ManifestPath(string valheimDir) =>
         Path.Combine(valheimDir, "BepInEx", ManifestName);
@@ -588,7 +591,7 @@ public static class PlayerInstall
                 {
                     // Still on disk: the manifest keeps it, so the next sync removes it.
                     if (notRemoved.Add(name))
-                        sync.Changes[sync.Changes.IndexOf($"Removed {Pretty(name)} (the server no longer uses it)")] =
+                        sync.Changes[sync.Changes.IndexOf(RemovedLine(name))] =
                             $"Couldn't remove {Pretty(name)} (in use or read-only) — close Valheim and run this again";
                 }
             }
