@@ -996,12 +996,12 @@ public static class PlayerInstall
         var bep = Path.Combine(valheimDir, "BepInEx");
         var root = ProfileRoot(new Target(
             string.IsNullOrWhiteSpace(legacy.BaseUrl) ? DefaultBase : legacy.BaseUrl, legacy.Token));
-        var oldBep = Path.Combine(root, "BepInEx");
+        var profileBep = Path.Combine(root, "BepInEx");
         Directory.CreateDirectory(root);
         // Keep an existing profile BepInEx aside rather than overwriting it.
-        if (Directory.Exists(oldBep))
-            Directory.Move(oldBep, oldBep + ".replaced-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
-        MoveDirectory(bep, oldBep);
+        if (Directory.Exists(profileBep))
+            Directory.Move(profileBep, profileBep + ".replaced-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+        MoveDirectory(bep, profileBep);
         foreach (var f in new[] { "doorstop_config.ini", "winhttp.dll", ".doorstop_version" })
         {
             var src = Path.Combine(valheimDir, f);
@@ -1038,8 +1038,8 @@ public static class PlayerInstall
     /// <summary>The Mead Hall Experience plugin ships inside the installer as a
     /// resource and is written into every profile on sync.</summary>
     public const string ExperienceResource = "MeadHall.Experience.dll";
-    public static string ExperiencePath(string valheimDir)
-        => Path.Combine(valheimDir, "BepInEx", "plugins", "MeadHall-Experience", ExperienceResource);
+    public static string ExperiencePath(string root)
+        => Path.Combine(root, "BepInEx", "plugins", "MeadHall-Experience", ExperienceResource);
 
     public static byte[]? BundledExperience()
     {
@@ -1052,9 +1052,9 @@ public static class PlayerInstall
 
     /// <summary>Installs or updates the Experience; skips the write when byte-identical.
     /// Returns true when the file changed.</summary>
-    public static bool InstallExperience(string valheimDir, byte[] dll)
+    public static bool InstallExperience(string root, byte[] dll)
     {
-        var target = ExperiencePath(valheimDir);
+        var target = ExperiencePath(root);
         if (File.Exists(target) && SHA256.HashData(File.ReadAllBytes(target)).SequenceEqual(SHA256.HashData(dll)))
             return false;
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
@@ -1119,14 +1119,14 @@ public static class PlayerInstall
             return null;
         }
 
-        string Re(string rel)
+        string Resolve(string rel)
         {
             if (!Path.IsPathRooted(rel))
                 return Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar)));
             return rel;
         }
-        var target = Re(Val(new[] { "target_assembly", "targetAssembly" })
-                        ?? Path.Combine("BepInEx", "core", "BepInEx.Preloader.dll"));
+        var target = Resolve(Val(new[] { "target_assembly", "targetAssembly" })
+                             ?? Path.Combine("BepInEx", "core", "BepInEx.Preloader.dll"));
         // Older and newer doorstop flag names alike.
         var args = new List<string>
         {
@@ -1138,7 +1138,7 @@ public static class PlayerInstall
         var dll = Val(new[] { "dll_search_path_override", "dllSearchPathOverride" });
         if (!string.IsNullOrWhiteSpace(dll))
         {
-            var full = Re(dll);
+            var full = Resolve(dll);
             args.Add("--doorstop-mono-dll-search-path-override " + Q(full));
             args.Add("--mono-dll-search-path-override " + Q(full));
         }

@@ -222,7 +222,7 @@ internal sealed class PlayerWatch : ApplicationContext
         {
             var latest = await PlayerUpdate.LatestAsync(_http, baseUrl, CancellationToken.None);
             if (latest is null || !PlayerInstall.AppOutdated(latest.Version, "0.9.14")) return false;
-            var path = (await PlayerUpdate.DownloadAsync(_http, latest, AppPubkeyPem, CancellationToken.None)).Item1;
+            var path = (await PlayerUpdate.DownloadAsync(_http, latest, AppPubkeyPem, CancellationToken.None)).staged;
             if (path is null) return false;
             Process.Start(new ProcessStartInfo(path, "--apply-update") { UseShellExecute = false });
             return true;
