@@ -387,19 +387,19 @@ public sealed class InstallerForm : Form
         _changes.Visible = false;
         _progress.Visible = true;
         _status.ForeColor = Fg;
-        var progress = new Progress<string>(m => _status.Text = m);
+        IProgress<string> progress = new Progress<string>(m => _status.Text = m);
 
         try
         {
             var target = PlayerInstall.ParseInvite(_invite.Text);
-            ((IProgress<string>)progress).Report("Contacting the server…");
+            progress.Report("Contacting the server…");
             var plan = await PlayerInstall.FetchPlanAsync(_http, target, _cts.Token);
             _lastPlan = plan;
 
             var check = PlayerInstall.Check(_valheimDir, target, plan);
             var dl = PlayerInstall.DownloadBytes(check, plan);
             if (dl > 0)
-                ((IProgress<string>)progress).Report($"Updating mods: {check.Install.Count + check.Remove.Count} change{(check.Install.Count + check.Remove.Count == 1 ? "" : "s")}, {PlayerInstall.Size(dl)} to download…");
+                progress.Report($"Updating mods: {check.Install.Count + check.Remove.Count} change{(check.Install.Count + check.Remove.Count == 1 ? "" : "s")}, {PlayerInstall.Size(dl)} to download…");
             var sync = await PlayerInstall.SyncAsync(_http, _valheimDir, plan, target, progress, _cts.Token);
             await Task.Yield(); // the sync's last progress reports are queued; let them land before the result
 

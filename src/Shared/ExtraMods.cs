@@ -46,8 +46,7 @@ public static class ExtraMods
     /// </summary>
     public static string FeatureKey(string name)
     {
-        char c = name[0];
-        return char.ToLowerInvariant(c) + name[1..];
+        return char.ToLowerInvariant(name[0]) + name[1..];
     }
 
     /// <summary>Returns the allowed extra mods a game mode turns on, in their canonical order.</summary>
