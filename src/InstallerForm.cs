@@ -13,7 +13,7 @@ namespace MeadHall.PlayerInstaller;
 
 public sealed class InstallerForm : Form
 {
-    private const string ToolVersion = "0.9.14";
+    internal const string ToolVersion = "0.9.14";
 
     private const string VerifierPem =
         "-----BEGIN PUBLIC KEY-----\nMIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEA3XjrAnGBsGsNsXpXuXih\nK+3Y90rMLZfkejJzGAb3qugIchoXdA4t7LR6Wu3Rr42GcQo2PvD/T5FNTqHatZGn\nIJ05ty9+cC/TTXvjJTQCFfJoO3VTiXumOEiQNdep9jo5tUcm+cxaAK0BqgGdrD7u\ngm4faZdlxDjX4nMTt0Vf5gVJlMZ/Q8GVeSCLvQtmjeom7n4F5cFPck9P4bApeFxM\n4No0WXwUBgPOrsq8Pg96c2A138W+g0pNsQiprxLX3yB9siCa5UClNbW7CIl+PRhO\nl9ZxFOXhkNyVgh6/AEs0WEIYaWTaTVdLAeRwfhRhDobxbUG/QuOJbM8LJyFJPnp3\np0TxnfUQAMmPU7t3npOq+j0J+ii72yMCIv8WtXUubHf+AHHf3HubySGG5QaWCTwR\ntLdeE0y8J0D8r8qm/oqzjxeitGS2AqVHU4q/qgQ710CWIOP7GNlzTjKkEFcOxtmT\nGE105jNOA8k9ugGTP806EPrNTrcDUmv/ddcGz30YkR0JAgMBAAE=\n-----END PUBLIC KEY-----\n";
@@ -230,7 +230,7 @@ public sealed class InstallerForm : Form
     private static void Style(TextBox t)
     {
         t.BackColor = Color.FromArgb(7, 17, 13);
-        t.ForeColor = Color.FromArgb(226, 236, 229);
+        t.ForeColor = Fg;
         t.BorderStyle = BorderStyle.FixedSingle;
     }
 
@@ -241,7 +241,7 @@ public sealed class InstallerForm : Form
         b.FlatAppearance.BorderColor = primary ? Accent : Color.FromArgb(44, 64, 53);
         b.FlatAppearance.BorderSize = 1;
         b.BackColor = primary ? Color.FromArgb(45, 101, 72) : Panel;
-        b.ForeColor = Color.FromArgb(226, 236, 229);
+        b.ForeColor = Fg;
         b.Font = new Font("Segoe UI Semibold", primary ? 11f : 9.5f);
     }
 

@@ -428,7 +428,7 @@ public static class PlayerInstall
     /// True when the server's current installer version is newer than this
     /// one. Equal, server-older and unreadable versions count as not outdated.
     /// </summary>
-    public static bool AppOutdated(string? latest, string mine = "0.9.14")
+    public static bool AppOutdated(string? latest, string mine = InstallerForm.ToolVersion)
     {
         int[]? P(string? v)
         {

@@ -95,7 +95,7 @@ static class PlayerSystem
         {
             using var uninstall = Registry.CurrentUser.CreateSubKey(UninstallKey)!;
             uninstall.SetValue("DisplayName", AppName);
-            uninstall.SetValue("DisplayVersion", "0.9.14");
+            uninstall.SetValue("DisplayVersion", InstallerForm.ToolVersion);
             uninstall.SetValue("Publisher", "PelnoRia");
             uninstall.SetValue("DisplayIcon", exe + ",0");
             uninstall.SetValue("InstallLocation", InstallDir);

@@ -120,7 +120,7 @@ internal sealed class PlayerWatch : ApplicationContext
     private PlayerWatch(System.Threading.Mutex single)
     {
         _single = single;
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("MeadHall-PlayerCompanion/0.9.14");
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd("MeadHall-PlayerCompanion/" + InstallerForm.ToolVersion);
         try { _icon.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? System.Drawing.SystemIcons.Application; }
         catch { _icon.Icon = System.Drawing.SystemIcons.Application; }
         _icon.Text = "Mead Hall — checking your server's mods";
@@ -221,7 +221,7 @@ internal sealed class PlayerWatch : ApplicationContext
         try
         {
             var latest = await PlayerUpdate.LatestAsync(_http, baseUrl, CancellationToken.None);
-            if (latest is null || !PlayerInstall.AppOutdated(latest.Version, "0.9.14")) return false;
+            if (latest is null || !PlayerInstall.AppOutdated(latest.Version, InstallerForm.ToolVersion)) return false;
             var path = (await PlayerUpdate.DownloadAsync(_http, latest, AppPubkeyPem, CancellationToken.None)).staged;
             if (path is null) return false;
             Process.Start(new ProcessStartInfo(path, "--apply-update") { UseShellExecute = false });
